@@ -517,7 +517,7 @@ internal sealed class MainWindow:Form
     cancellation.CancelAfter(TimeSpan.FromSeconds(2));
     using var reader=new StreamReader(server,Encoding.UTF8);
     var message=await reader.ReadLineAsync(cancellation.Token);
-    using var writer=new StreamWriter(server,new UTF8Encoding(false),leaveOpen:true){AutoFlush=true,NewLine="\n"};
+    using var writer=new StreamWriter(server,new UTF8Encoding(false),1024,leaveOpen:true){AutoFlush=true,NewLine="\n"};
     if(message=="REVEAL")OnUi(()=>Reveal());else await writer.WriteLineAsync(message=="STATUS"?shouldRun?"running":"stopped":"invalid");
    }
    catch(OperationCanceledException){}
