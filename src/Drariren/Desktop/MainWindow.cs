@@ -166,7 +166,7 @@ internal sealed class MainWindow:Form
   menuStartAgent.Enabled=agent is null;
   menuStopAgent.Enabled=agent is not null;
   menuRestartAgent.Enabled=agent is not null;
-  tray.Text=("Drariren Commander: "+text)[..Math.Min(63,17+text.Length)];}
+  tray.Text=("Drariren Commander: "+text)[..Math.Min(63,20+text.Length)];}
 
  /// <summary>
  /// The first check runs 10 seconds after the window is shown, then every 6 hours until the
