@@ -3,7 +3,7 @@
  * on the test's thread as the program's message loop would, controls found by their text as a
  * user finds them, and the install folder and log folder that the window itself uses.
  */
-using System.Reflection;
+using System.IO.Pipes; using System.Reflection;
 [assembly: CollectionBehavior(DisableTestParallelization=true)]
 namespace Drariren.Desktop.Tests;
 static class Ui
@@ -13,7 +13,9 @@ static class Ui
  /// <summary>Pumps events until the condition holds; false when the seconds run out first.</summary>
  internal static bool Until(Func<bool> condition,double seconds=20){var end=DateTime.UtcNow.AddSeconds(seconds);while(!condition()){if(DateTime.UtcNow>end)return false;Application.DoEvents();Thread.Sleep(20);}return true;}
  /// <summary>A shown window whose Shown work (pipe, info, update timer) has started.</summary>
- internal static MainWindow Open(bool background=false){var window=new MainWindow(background);window.Show();Until(()=>false,1.5);return window;}
+ /// Mono does not end a pending WaitForConnectionAsync when its token is cancelled, so the pipe of
+ /// the last test's disposed window is first woken by a client: its loop then ends and frees the name.
+ internal static MainWindow Open(bool background=false){try{using var client=new NamedPipeClientStream(".",Program.PipeName);client.Connect(200);}catch(TimeoutException){}catch(IOException){}Until(()=>false,0.3);var window=new MainWindow(background);window.Show();Until(()=>false,1.5);return window;}
  internal static T Find<T>(Control root,string text) where T:Control=>All(root).OfType<T>().First(control=>control.Text==text);
  static IEnumerable<Control> All(Control root)=>root.Controls.Cast<Control>().SelectMany(child=>All(child).Prepend(child));
  /// <summary>The status line: the first label below the header.</summary>
