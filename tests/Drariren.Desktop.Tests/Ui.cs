@@ -14,8 +14,10 @@ static class Ui
  internal static bool Until(Func<bool> condition,double seconds=20){var end=DateTime.UtcNow.AddSeconds(seconds);while(!condition()){if(DateTime.UtcNow>end)return false;Application.DoEvents();Thread.Sleep(20);}return true;}
  /// <summary>A shown window whose Shown work (pipe, info, update timer) has started.</summary>
  /// Mono does not end a pending WaitForConnectionAsync when its token is cancelled, so the pipe of
- /// the last test's disposed window is first woken by a client: its loop then ends and frees the name.
- internal static MainWindow Open(bool background=false){try{using var client=new NamedPipeClientStream(".",Program.PipeName);client.Connect(200);}catch(TimeoutException){}catch(IOException){}Until(()=>false,0.3);var window=new MainWindow(background);window.Show();Until(()=>false,1.5);return window;}
+ /// the disposed windows of earlier tests are first woken by a client: their loops then end and free the name.
+ internal static MainWindow Open(bool background=false){for(var stale=0;stale<5;stale++)try{using var client=new NamedPipeClientStream(".",Program.PipeName);client.Connect(200);Until(()=>false,0.3);}catch(TimeoutException){break;}catch(IOException){}
+  // As under Application.Run, the window's async work resumes on this thread (xunit has put its own context here).
+  SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());var window=new MainWindow(background);window.Show();Until(()=>false,1.5);return window;}
  internal static T Find<T>(Control root,string text) where T:Control=>All(root).OfType<T>().First(control=>control.Text==text);
  static IEnumerable<Control> All(Control root)=>root.Controls.Cast<Control>().SelectMany(child=>All(child).Prepend(child));
  /// <summary>The status line: the first label below the header.</summary>
