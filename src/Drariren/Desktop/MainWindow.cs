@@ -126,7 +126,9 @@ internal sealed class MainWindow:Form
   menu.Items.Add("Остановить Drariren Commander (и агента)",null,(_,_)=>ExitController());
   tray=new(){Icon=iconStopped,Text="Drariren Commander: остановлен",ContextMenuStrip=menu,Visible=true};
   tray.DoubleClick+=(_,_)=>Reveal();
-  tray.BalloonTipClicked+=(_,_)=>_=InstallUpdateWithConfirmation();
+  // The download balloon is clicked too: once an install is scheduled its controls stay disabled,
+  // and the click then must not ask again.
+  tray.BalloonTipClicked+=(_,_)=>{if(updateButton.Enabled)_=InstallUpdateWithConfirmation();};
   // A user close only hides the window to the tray. ExitController sets exiting first so its Close
   // goes through, and other close reasons are never blocked.
   FormClosing+=(_,e)=>{if(!exiting&&e.CloseReason==CloseReason.UserClosing){e.Cancel=true;Hide();}};
