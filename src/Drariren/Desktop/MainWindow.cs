@@ -15,7 +15,7 @@ internal sealed class MainWindow:Form
  private readonly Label status=new(){AutoSize=true,Text="Остановлен",Font=new("Segoe UI",14,FontStyle.Bold)};
  private readonly Label detail=new(){AutoSize=true,MaximumSize=new(510,0)};
  private readonly Label folders=new(){AutoSize=true,MaximumSize=new(510,0)};
- private readonly CheckBox auto=new(){AutoSize=true,Text="Запускать при входе в Windows"};
+ private readonly CheckBox autostart=new(){AutoSize=true,Text="Запускать при входе в Windows"};
  private readonly Icon iconRunning,iconConnecting,iconStopped;
  private readonly Button start=new(){Text="Запустить агента",AutoSize=true},stop=new(){Text="Остановить агента",AutoSize=true},restart=new(){Text="Перезапустить агента",AutoSize=true};
  private readonly Button updateButton=new(){Text="Доступно обновление",AutoSize=true,Visible=false};
@@ -76,8 +76,8 @@ internal sealed class MainWindow:Form
   detail.Margin=new(0,0,0,4);
   folders.ForeColor=Color.FromArgb(190,190,201);
   folders.Margin=new(0,7,0,10);
-  auto.ForeColor=Color.FromArgb(227,227,237);
-  auto.Margin=new(0,8,0,7);
+  autostart.ForeColor=Color.FromArgb(227,227,237);
+  autostart.Margin=new(0,8,0,7);
   autoUpdate.ForeColor=Color.FromArgb(227,227,237);
   autoUpdate.Margin=new(0,0,0,7);
   var root=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new(24)};
@@ -91,7 +91,7 @@ internal sealed class MainWindow:Form
   StyleButton(start,Color.FromArgb(27,123,78)); StyleButton(stop,Color.FromArgb(49,50,64)); StyleButton(restart,Color.FromArgb(49,50,64));
   buttons.Controls.AddRange(new Control[]{start,stop,restart}); root.Controls.Add(buttons);
   StyleButton(updateButton,Color.FromArgb(27,123,78)); updateButton.Margin=new(0,3,0,6); root.Controls.Add(updateButton);
-  root.Controls.Add(auto); root.Controls.Add(autoUpdate); root.Controls.Add(folders);
+  root.Controls.Add(autostart); root.Controls.Add(autoUpdate); root.Controls.Add(folders);
   var setup=new Button{Text="Подключение и настройка",AutoSize=true};
   var logs=new Button{Text="Открыть журнал",AutoSize=true};
   StyleButton(setup,Color.FromArgb(41,42,54)); StyleButton(logs,Color.FromArgb(41,42,54));
@@ -103,7 +103,7 @@ internal sealed class MainWindow:Form
   // StopAgent clears agent synchronously, so the StartAgent that follows passes its agent check
   // and launches a fresh process.
   restart.Click+=(_,_)=>{StopAgent();StartAgent();};
-  auto.CheckedChanged+=(_,_)=>ChangeAutostart();
+  autostart.CheckedChanged+=(_,_)=>ChangeAutostart();
   autoUpdate.CheckedChanged+=(_,_)=>ChangeAutoUpdate();
   setup.Click+=(_,_)=>Setup();
   // The task is discarded; the method catches its own failures and shows them.
@@ -198,7 +198,7 @@ internal sealed class MainWindow:Form
  /// </summary>
  private async Task<string> UpdateCommand(string action,params string[] extra)
  {
-  var start=new ProcessStartInfo(Path.Combine(Program.InstallRoot,"runtime","node.exe"))
+  var psi=new ProcessStartInfo(Path.Combine(Program.InstallRoot,"runtime","node.exe"))
   {
    UseShellExecute=false,
    CreateNoWindow=true,
@@ -208,11 +208,11 @@ internal sealed class MainWindow:Form
    StandardErrorEncoding=Encoding.UTF8,
    WorkingDirectory=Program.InstallRoot
   };
-  start.ArgumentList.Add(Path.Combine(Program.InstallRoot,"app","dist","drariren-agent","cli.js"));
-  start.ArgumentList.Add("update");
-  start.ArgumentList.Add(action);
-  foreach(var item in extra) start.ArgumentList.Add(item);
-  using var process=Process.Start(start)??throw new IOException("Не удалось открыть помощник обновления.");
+  psi.ArgumentList.Add(Path.Combine(Program.InstallRoot,"app","dist","drariren-agent","cli.js"));
+  psi.ArgumentList.Add("update");
+  psi.ArgumentList.Add(action);
+  foreach(var item in extra) psi.ArgumentList.Add(item);
+  using var process=Process.Start(psi)??throw new IOException("Не удалось открыть помощник обновления.");
   using var timeout=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
   // Its own 120-second limit, which the lifetime token can also end.
   timeout.CancelAfter(TimeSpan.FromSeconds(120));
@@ -249,8 +249,7 @@ internal sealed class MainWindow:Form
   menuCheckUpdates.Enabled=false;
   try
   {
-   var text=await UpdateCommand("check");
-   using var document=JsonDocument.Parse(text);
+   using var document=JsonDocument.Parse(await UpdateCommand("check"));
    var root=document.RootElement;
    var kind=root.GetProperty("kind").GetString();
    if(kind=="available")
@@ -313,8 +312,7 @@ internal sealed class MainWindow:Form
   updateButton.Enabled=false;
   try
   {
-   var text=await UpdateCommand("now","--json");
-   using var document=JsonDocument.Parse(text);
+   using var document=JsonDocument.Parse(await UpdateCommand("now","--json"));
    if(document.RootElement.GetProperty("kind").GetString()!="scheduled") throw new IOException("Не удалось запустить обновление.");
    tray.ShowBalloonTip(7000,"Drariren загружает обновление","Обновление начнётся, когда не будет активных задач Drariren, затем агент переподключится.",ToolTipIcon.Info);
    _=ShowUpdateProgress(version);
@@ -337,15 +335,14 @@ internal sealed class MainWindow:Form
   // The flag stops ChangeAutostart from writing back the value just read. If reading fails, the
   // checkbox is disabled and the detail text is replaced.
   changingAutostart=true;
-  try{auto.Checked=Autostart.Enabled();auto.Enabled=true;}catch{auto.Enabled=false;detail.Text="Автозагрузка не зарегистрирована. Выполните подключение через установщик.";}
+  try{autostart.Checked=Autostart.Enabled();autostart.Enabled=true;}catch{autostart.Enabled=false;detail.Text="Автозагрузка не зарегистрирована. Выполните подключение через установщик.";}
   finally{changingAutostart=false;}
   try
   {
-   var json=File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),".drariren-commander","policy.json"));
-   using var doc=JsonDocument.Parse(json);var root=doc.RootElement;
+   using var document=JsonDocument.Parse(File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),".drariren-commander","policy.json")));var root=document.RootElement;
    // Folders are joined with commas. A file without allowedDirectories shows that none are set. A
    // missing file, bad JSON or a non-string entry falls to the catch.
-   folders.Text="Папки: "+(root.TryGetProperty("allowedDirectories",out var p)?string.Join(", ",p.EnumerateArray().Select(x=>x.GetString()!)):"не заданы");
+   folders.Text="Папки: "+(root.TryGetProperty("allowedDirectories",out var directories)?string.Join(", ",directories.EnumerateArray().Select(x=>x.GetString()!)):"не заданы");
   }catch{folders.Text="Доступ ещё не настроен.";}
  }
  /// <summary>
@@ -357,17 +354,17 @@ internal sealed class MainWindow:Form
  /// </summary>
  private async Task ShowUpdateProgress(string version)
  {
-  using var panel=new Form{Text="Обновление Drariren Commander",ClientSize=new(460,150),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,ShowInTaskbar=true,TopMost=true,StartPosition=FormStartPosition.CenterScreen,BackColor=Color.FromArgb(20,20,27),ForeColor=Color.FromArgb(244,240,245),Font=new("Segoe UI",10),Icon=Icon};
+  using var window=new Form{Text="Обновление Drariren Commander",ClientSize=new(460,150),FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false,ShowInTaskbar=true,TopMost=true,StartPosition=FormStartPosition.CenterScreen,BackColor=Color.FromArgb(20,20,27),ForeColor=Color.FromArgb(244,240,245),Font=new("Segoe UI",10),Icon=Icon};
   var message=new Label{Left=20,Top=18,Width=420,Height=70,Text="Подготовка обновления до "+version+"…"};
   var bar=new ProgressBar{Left=20,Top=96,Width=420,Height=18,Style=ProgressBarStyle.Marquee,MarqueeAnimationSpeed=30};
   var hide=new Button{Text="Свернуть",Left=340,Top=118,Width=100,AutoSize=false,FlatStyle=FlatStyle.Flat};
-  hide.Click+=(_,_)=>panel.Close();
-  panel.Controls.AddRange(new Control[]{message,bar,hide});
-  panel.Show();
+  hide.Click+=(_,_)=>window.Close();
+  window.Controls.AddRange(new Control[]{message,bar,hide});
+  window.Show();
   var started=DateTime.UtcNow;
   try
   {
-   while(panel.Visible&&!exiting&&DateTime.UtcNow-started<TimeSpan.FromMinutes(20))
+   while(window.Visible&&!exiting&&DateTime.UtcNow-started<TimeSpan.FromMinutes(20))
    {
     await Task.Delay(3000,lifetime.Token);
     try
@@ -395,7 +392,7 @@ internal sealed class MainWindow:Form
   }
   finally
   {
-   if(panel.Visible) panel.Close();
+   if(window.Visible) window.Close();
   }
  }
  /// <summary>
@@ -433,7 +430,7 @@ internal sealed class MainWindow:Form
  /// On failure RefreshInfo reloads the real autostart state into the checkbox, under the
  /// changingAutostart guard.
  /// </summary>
- private void ChangeAutostart(){if(changingAutostart)return;try{Autostart.Set(auto.Checked);}catch(Exception ex){MessageBox.Show(this,ex.Message,"Не удалось изменить автозагрузку");RefreshInfo();}}
+ private void ChangeAutostart(){if(changingAutostart)return;try{Autostart.Set(autostart.Checked);}catch(Exception ex){MessageBox.Show(this,ex.Message,"Не удалось изменить автозагрузку");RefreshInfo();}}
  /// <summary>
  /// Only this method resets the retry count, so retries are counted across a whole run, not per
  /// connection.
