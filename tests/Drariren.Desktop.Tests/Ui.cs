@@ -12,9 +12,9 @@ static class Ui
  internal static string LogDir=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Drariren Installer Logs");
  /// <summary>Pumps events until the condition holds; false when the seconds run out first.</summary>
  internal static bool Until(Func<bool> condition,double seconds=20){var end=DateTime.UtcNow.AddSeconds(seconds);while(!condition()){if(DateTime.UtcNow>end)return false;Application.DoEvents();Thread.Sleep(20);}return true;}
- /// <summary>A shown window whose Shown work (pipe, info, update timer) has started.</summary>
- /// Mono does not end a pending WaitForConnectionAsync when its token is cancelled, so the pipe of
- /// the disposed windows of earlier tests are first woken by a client: their loops then end and free the name.
+ /// <summary>A shown window whose Shown work (pipe, info, update timer) has started.
+ /// Mono does not end a pending WaitForConnectionAsync when its token is cancelled, so the pipes of
+ /// the disposed windows of earlier tests are first woken by a client: their loops then end and free the name.</summary>
  internal static MainWindow Open(bool background=false){for(var stale=0;stale<5;stale++)try{using var client=new NamedPipeClientStream(".",Program.PipeName);client.Connect(200);Until(()=>false,0.3);}catch(TimeoutException){break;}catch(IOException){}
   // As under Application.Run, the window's async work resumes on this thread (xunit has put its own context here).
   SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());var window=new MainWindow(background);window.Show();Until(()=>false,1.5);return window;}
